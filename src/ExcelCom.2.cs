@@ -25,7 +25,7 @@ public sealed partial class ExcelCom
             {
                 // Never opened: a local drive path opens from disk directly; a
                 // cloud link must already be open in Excel to refresh.
-                string path = (link.Workbook.Contains('\\') && Path.IsPathRooted(link.Workbook) && File.Exists(link.Workbook))
+                string path = (link.Workbook.Contains(Path.DirectorySeparatorChar) && Path.IsPathRooted(link.Workbook) && File.Exists(link.Workbook))
                     ? link.Workbook : TryLocalFromOneDriveUrl(link.Workbook);
                 if (path == null)
                     return CaptureResult.Fail("Open \"" + LeafName(link.Workbook) + "\" in Excel, then Refresh (this cloud source must be open to refresh).");

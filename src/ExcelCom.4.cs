@@ -100,7 +100,7 @@ public sealed partial class ExcelCom
     private static string ResolveLocal(string wb)
     {
         if (string.IsNullOrEmpty(wb)) return null;
-        if (wb.Contains('\\') && Path.IsPathRooted(wb) && File.Exists(wb)) return wb;
+        if (wb.Contains(Path.DirectorySeparatorChar) && Path.IsPathRooted(wb) && File.Exists(wb)) return wb;
         return TryLocalFromOneDriveUrl(wb);
     }
 
@@ -132,7 +132,7 @@ public sealed partial class ExcelCom
             foreach (var root in roots)
                 for (int skip = 0; skip < parts.Length; skip++)
                 {
-                    string rel = string.Join("\\", parts.Skip(skip));
+                    string rel = string.Join(Path.DirectorySeparatorChar, parts.Skip(skip));
                     if (rel.Length == 0) continue;
                     var candidate = Path.Combine(root, rel);
                     if (File.Exists(candidate)) return candidate;

@@ -9,16 +9,16 @@ public sealed partial class ExcelCom
 {
     /// <summary>
     /// Returns one of:
-    ///   (false, message)                                       — nothing usable to inspect
-    ///   (true, "chart", workbook, sheet, name)                 — active chart
-    ///   (true, "cell",  workbook, sheet, address, text)        — single-cell selection
-    ///   (true, "range", workbook, sheet, address, rows, cols)  — multi-cell selection
+    ///   { ok = false, error }                                          — nothing usable to inspect
+    ///   { ok = true, type = "chart", workbook, sheet, name }           — active chart
+    ///   { ok = true, type = "cell",  workbook, sheet, address, text }  — single-cell selection
+    ///   { ok = true, type = "range", workbook, sheet, address, rows, cols } — multi-cell selection
     /// where text is the cell's displayed text or the empty string.
     /// </summary>
     public static object InspectSelection()
     {
         dynamic? xl = GetActive("Excel.Application");
-        if (xl == null) return (false, "Excel isn't running. Open your workbook and select something to link.");
+        if (xl == null) return new { ok = false, error = "Excel isn't running. Open your workbook and select something to link." };
 
         // Every COM reference taken below is declared here so the finally block can release it on
         // every exit path, including early returns and exceptions.
@@ -26,7 +26,7 @@ public sealed partial class ExcelCom
         try
         {
             book = xl.ActiveWorkbook;
-            if (book == null) return (false, "No workbook is open in Excel.");
+            if (book == null) return new { ok = false, error = "No workbook is open in Excel." };
 
             string workbook  = (string)book.FullName;
             sheet            = xl.ActiveSheet;
@@ -39,7 +39,7 @@ public sealed partial class ExcelCom
             {
                 // The sheet-level name comes from the chart's Parent, not from the chart itself.
                 chartObject = chart.Parent;
-                return (true, "chart", workbook, sheetName, (string)chartObject.Name);
+                return new { ok = true, type = "chart", workbook, sheet = sheetName, name = (string)chartObject.Name };
             }
 
             sel = xl.Selection;
@@ -53,7 +53,7 @@ public sealed partial class ExcelCom
                 rows    = (int)sel.Rows.Count;
                 cols    = (int)sel.Columns.Count;
             }
-            catch { return (false, "Select a cell, range or chart in Excel first."); }  // active object isn't a range/chart
+            catch { return new { ok = false, error = "Select a cell, range or chart in Excel first." }; }  // active object isn't a range/chart
 
             // Returning the cell text only for a 1x1 selection avoids reading Text on a large
             // range.
@@ -67,9 +67,9 @@ public sealed partial class ExcelCom
                     text = Convert.ToString(sel.Text) ?? "";
                 }
                 catch { /* leave empty */ }
-                return (true, "cell", workbook, sheetName, address, text);
+                return new { ok = true, type = "cell", workbook, sheet = sheetName, address, text };
             }
-            return (true, "range", workbook, sheetName, address, rows, cols);
+            return new { ok = true, type = "range", workbook, sheet = sheetName, address, rows, cols };
         }
         finally
         {
