@@ -173,7 +173,7 @@ namespace ElnoFen.Stubs.Excel
         public void Activate() { Book.ActiveSheet = this; Book.Activate(); }
 
         public ChartObject ChartObjects(string name) =>
-            Charts.Find(c => c.Name == name) ?? throw new COMException("Unable to get the ChartObjects property", unchecked((int)0x800A03EC));
+            Charts.Find(c => c.Name == name) ?? throw Application.Fail("Unable to get the ChartObjects property");
 
         internal Cell? Cell(int row, int col, bool create = false)
         {
@@ -363,9 +363,8 @@ namespace ElnoFen.Stubs.Excel
         /// <summary>A chart of the current selection, made the active chart.</summary>
         public ChartObject AddChart2(int style, int type)
         {
-            var source = _sheet.Selected;
-            var shape = new ChartObject("Chart " + (_sheet.Charts.Count + 1)) { Top = source.Top, Left = source.Left + source.Width };
-            shape.Chart = new Chart(shape, source);
+            var shape = new ChartObject("Chart " + (_sheet.Charts.Count + 1));
+            shape.Chart = new Chart(shape, _sheet.Selected);
             _sheet.Charts.Add(shape);
             _sheet.Book.App.ActiveChart = shape.Chart;
             return shape;
