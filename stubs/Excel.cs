@@ -326,14 +326,12 @@ namespace ElnoFen.Stubs.Excel
         }
 
         internal Worksheet Sheet => _sheet;
-        internal int Row => _row;
-        internal int Col => _col;
 
         internal IEnumerable<(int Row, int Col, Cell Cell)> Used() =>
             _sheet.CellMap.Where(c => c.Key.Row >= _row && c.Key.Row < _row + _rows && c.Key.Col >= _col && c.Key.Col < _col + _cols)
                 .Select(c => (c.Key.Row, c.Key.Col, c.Value));
 
-        IEnumerable<(int, int)> All()
+        internal IEnumerable<(int Row, int Col)> All()
         {
             for (int r = _row; r < _row + _rows; r++)
                 for (int c = _col; c < _col + _cols; c++) yield return (r, c);
@@ -350,8 +348,7 @@ namespace ElnoFen.Stubs.Excel
         public bool Bold
         {
             get => _range.Used().Any(u => u.Cell.Bold);
-            set { for (int c = 1; c <= _range.Columns.Count; c++) for (int r = 1; r <= _range.Rows.Count; r++)
-                    _range.Sheet.Cell(_range.Row + r - 1, _range.Col + c - 1, true)!.Bold = value; }
+            set { foreach (var (r, c) in _range.All()) _range.Sheet.Cell(r, c, true)!.Bold = value; }
         }
     }
 
