@@ -48,7 +48,7 @@ namespace ElnoFen.Stubs.Excel
         /// <summary>A new unsaved "BookN" with one sheet, made active.</summary>
         public Workbook Add()
         {
-            var wb = new Workbook(_app, "Book" + ++_added, "");
+            var wb = new Workbook(_app, "Book" + ++_added);
             wb.Sheets.Add(new Worksheet(wb, "Sheet1"));
             return Opened(wb);
         }
@@ -58,7 +58,7 @@ namespace ElnoFen.Stubs.Excel
         /// <summary>Opens a file that SaveAs wrote.</summary>
         public Workbook Open(string path, bool updateLinks, bool readOnly)
         {
-            var wb = new Workbook(_app, Path.GetFileName(path), path);
+            var wb = new Workbook(_app, path);
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
             foreach (var s in doc.RootElement.EnumerateArray())
             {
@@ -95,12 +95,9 @@ namespace ElnoFen.Stubs.Excel
         internal readonly List<Worksheet> Sheets = new();
         Worksheet? _active;
 
-        internal Workbook(Application app, string name, string path)
-        {
-            App = app; Name = name; FullName = path.Length > 0 ? path : name; Worksheets = new Worksheets(this);
-        }
+        internal Workbook(Application app, string fullName) { App = app; FullName = fullName; Worksheets = new Worksheets(this); }
 
-        public string Name { get; private set; }
+        public string Name => Path.GetFileName(FullName);
         /// <summary>The file's path once saved; a new workbook's has no folder.</summary>
         public string FullName { get; private set; }
         public Worksheets Worksheets { get; }
@@ -117,7 +114,6 @@ namespace ElnoFen.Stubs.Excel
                 cells = s.CellMap.Select(c => new { row = c.Key.Row, col = c.Key.Col, value = c.Value.Value, format = c.Value.Format }),
             })));
             FullName = path;
-            Name = Path.GetFileName(path);
         }
 
         public void Close(bool saveChanges)
