@@ -60,10 +60,10 @@ namespace ElnoFen.Helper
                 catch { path = System.IO.Path.Combine(dir, $"ElnoFen Demo Model {DateTime.Now:HHmmss}.xlsx"); }
 
                 // Suppresses Excel's overwrite and compatibility prompts, which would otherwise
-                // block the COM call.
+                // block the COM call; they are back on whether or not the save succeeds.
                 excel.DisplayAlerts = false;
-                wb.SaveAs(path, 51 /* xlOpenXMLWorkbook */);
-                try { excel.DisplayAlerts = true; } catch { }
+                try { wb.SaveAs(path, 51 /* xlOpenXMLWorkbook */); }
+                finally { try { excel.DisplayAlerts = true; } catch { } }
                 sheet.Range["A1:E6"].Select();
                 // 9 is SW_RESTORE, which un-minimizes the window before it is brought to the
                 // front.

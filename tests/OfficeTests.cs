@@ -40,6 +40,14 @@ public class OfficeTests(HelperFixture helper)
         var active = await helper.Get("/api/excel/active");
         Assert.Equal(path, active.GetProperty("fileName").GetString());
         Assert.Equal("ElnoFen Demo Model.xlsx", active.GetProperty("name").GetString());
+
+        // A save that fails leaves the user's Excel with its alerts back on.
+        File.Delete(path);
+        Directory.CreateDirectory(path);
+        var excel = StartExcel();
+        try { Assert.False((await helper.Post("/api/demo/excel")).GetProperty("ok").GetBoolean()); }
+        finally { Directory.Delete(path); }
+        Assert.True(excel.DisplayAlerts);
     }
 
     [Fact]
