@@ -70,8 +70,9 @@ public sealed partial class ExcelCom
             // reference outlives the object it came from.
             Release(ch); Release(cht); Release(target); Release(ws);
             // Close without saving, and only a workbook this call opened; a workbook the user
-            // already had open is left untouched.
-            if (openedHere) { try { wb.Close(false); } catch { } Release(wb); }
+            // already had open is left open, and only this call's reference to it is released.
+            if (openedHere) { try { wb.Close(false); } catch { } }
+            Release(wb);
             // Quit only an Excel instance this call started; a user's running Excel stays open
             // with their workbooks.
             if (createdApp) { try { app.Quit(); } catch { } }

@@ -40,12 +40,15 @@ public sealed partial class ExcelCom
 
                 // Name/readme key: prefer the chart object's Name (e.g. "Chart 1") — Chart.Name on
                 // an embedded chart is a localized container label, not the real identifier.
-                dynamic? host = chart.Parent; // the chart object holding the stable Name
-                r.Chart = (string)host.Name;
-                r.Name = r.Chart;
-                r.ImageBase64 = ChartToBase64(chart);
-                Release(host);
-                Release(chart);
+                dynamic? host = null;
+                try
+                {
+                    host = chart.Parent; // the chart object holding the stable Name
+                    r.Chart = (string)host.Name;
+                    r.Name = r.Chart;
+                    r.ImageBase64 = ChartToBase64(chart);
+                }
+                finally { Release(host); Release(chart); }
             }
             else if (kind == "text")
             {

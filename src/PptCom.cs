@@ -66,13 +66,13 @@ namespace ElnoFen.Helper
             // the finally block deletes it whether or not a match was found.
             string temp = Path.Combine(Path.GetTempPath(), "ElnoFen", Guid.NewGuid().ToString("N") + ".png");
             Directory.CreateDirectory(Path.GetDirectoryName(temp));
-            // Invalid base64 throws here, before any COM object other than app is held, and
-            // outside the try that releases app.
-            File.WriteAllBytes(temp, System.Convert.FromBase64String(imageBase64));
 
             dynamic presentation = null;
             try
             {
+                // Invalid base64 throws here, before any COM object other than app is held; the
+                // catch reports it and the finally releases app.
+                File.WriteAllBytes(temp, System.Convert.FromBase64String(imageBase64));
                 presentation = app.ActivePresentation;
                 dynamic slides = presentation.Slides;
                 // COM collections are 1-based, so both loops run from 1 to Count inclusive; the
@@ -109,20 +109,27 @@ namespace ElnoFen.Helper
                         // The old shape's bounds are read before it is deleted so the new picture
                         // lands at the same position and size; only the first shape carrying the
                         // id is replaced, then the method returns.
-                        dynamic fresh = shapes.AddPicture(temp, 0, -1, left, top, width, height);
-                        dynamic freshTags = fresh.Tags;
-                        freshTags.Add(TagName, id);
-                        // Deleting only after the new shape is tagged means a failure in
-                        // AddPicture or tagging leaves the original picture in place.
-                        shape.Delete();
-                        ExcelCom.Release(freshTags);
-                        ExcelCom.Release(fresh);
-                        ExcelCom.Release(tags);
-                        ExcelCom.Release(shape);
-                        ExcelCom.Release(shapes);
-                        ExcelCom.Release(slide);
-                        ExcelCom.Release(slides);
-                        return new { ok = true, found = true };
+                        dynamic fresh = null, freshTags = null;
+                        try
+                        {
+                            fresh = shapes.AddPicture(temp, 0, -1, left, top, width, height);
+                            freshTags = fresh.Tags;
+                            freshTags.Add(TagName, id);
+                            // Deleting only after the new shape is tagged means a failure in
+                            // AddPicture or tagging leaves the original picture in place.
+                            shape.Delete();
+                            return new { ok = true, found = true };
+                        }
+                        finally
+                        {
+                            ExcelCom.Release(freshTags);
+                            ExcelCom.Release(fresh);
+                            ExcelCom.Release(tags);
+                            ExcelCom.Release(shape);
+                            ExcelCom.Release(shapes);
+                            ExcelCom.Release(slide);
+                            ExcelCom.Release(slides);
+                        }
                     }
                     ExcelCom.Release(shapes);
                     ExcelCom.Release(slide);
