@@ -1,5 +1,5 @@
 // Stand-in for COM's running-object lookup on systems without COM: CLSIDFromProgID (ole32) and
-// GetActiveObject (oleaut32), which src/ExcelCom.11.cs declares only for Windows. The stand-in
+// GetActiveObject (oleaut32), which src/ExcelCom.ComThread.cs declares only for Windows. The stand-in
 // Excel and PowerPoint are running from the helper's start.
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
