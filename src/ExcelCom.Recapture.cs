@@ -15,7 +15,7 @@ public sealed partial class ExcelCom
 
         dynamic app = GetActive("Excel.Application");
         bool createdApp = false, openedHere = false;
-        dynamic wb = null, ws = null, target = null, cht = null, ch = null;
+        dynamic wb = null, ws = null, target = null, chartObject = null, chart = null;
         try
         {
             // Find a live workbook first, matched on the source stored at link time.
@@ -43,9 +43,9 @@ public sealed partial class ExcelCom
 
             if (link.Kind == "chart")
             {
-                cht = ws.ChartObjects(link.Chart);
-                ch = cht.Chart;
-                cr.ImageBase64 = ChartToBase64(ch);
+                chartObject = ws.ChartObjects(link.Chart);
+                chart = chartObject.Chart;
+                cr.ImageBase64 = ChartToBase64(chart);
             }
             else
             {
@@ -68,7 +68,7 @@ public sealed partial class ExcelCom
         {
             // Release COM references child-first, from chart and range up to sheet, so no
             // reference outlives the object it came from.
-            Release(ch); Release(cht); Release(target); Release(ws);
+            Release(chart); Release(chartObject); Release(target); Release(ws);
             // Close without saving, and only a workbook this call opened; a workbook the user
             // already had open is left open, and only this call's reference to it is released.
             if (openedHere) { try { wb.Close(false); } catch { } }

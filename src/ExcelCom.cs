@@ -40,15 +40,15 @@ public sealed partial class ExcelCom
 
                 // Name/readme key: prefer the chart object's Name (e.g. "Chart 1") — Chart.Name on
                 // an embedded chart is a localized container label, not the real identifier.
-                dynamic? host = null;
+                dynamic? chartObject = null;
                 try
                 {
-                    host = chart.Parent; // the chart object holding the stable Name
-                    r.Chart = (string)host.Name;
+                    chartObject = chart.Parent; // the chart object holding the stable Name
+                    r.Chart = (string)chartObject.Name;
                     r.Name = r.Chart;
                     r.ImageBase64 = ChartToBase64(chart);
                 }
-                finally { Release(host); Release(chart); }
+                finally { Release(chartObject); Release(chart); }
             }
             else if (kind == "text")
             {

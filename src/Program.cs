@@ -224,8 +224,8 @@ app.MapPost("/api/pending/send", (string? target) =>
         {
             var sel = ExcelCom.InspectSelection();
             var t = sel.GetType();
-            bool ok1 = (bool)(t.GetProperty("ok")?.GetValue(sel) ?? false);
-            if (!ok1) return (object)sel; // bubble up the useful error (empty select, image-only, …)
+            bool ok = (bool)(t.GetProperty("ok")?.GetValue(sel) ?? false);
+            if (!ok) return (object)sel; // bubble up the useful error (empty select, image-only, …)
             string type = (string?)t.GetProperty("type")?.GetValue(sel) ?? "";
             string kind = type == "chart" ? "chart" : (type == "cell" ? "text" : "range");
             var cap = ExcelCom.Capture(kind);
