@@ -12,7 +12,7 @@ namespace ElnoFen.Helper
             // Any failure reading the workbook reports running = false rather than throwing; when
             // no workbook is active the result matches the case where the application is not
             // running.
-            try { activeWorkbook = app.ActiveWorkbook; if (activeWorkbook == null) return new { available = true, running = false }; string? fn = (string)activeWorkbook.FullName; return new { available = true, running = true, fileName = fn, name = (string)activeWorkbook.Name }; }
+            try { activeWorkbook = app.ActiveWorkbook; if (activeWorkbook == null) return new { available = true, running = false }; return new { available = true, running = true, fileName = (string)activeWorkbook.FullName, name = (string)activeWorkbook.Name }; }
             catch { return new { available = true, running = false }; }
             finally { Release(activeWorkbook); Release(app); }
         }

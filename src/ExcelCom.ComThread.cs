@@ -25,7 +25,7 @@ namespace ElnoFen.Helper {
         public static void Register() {
             // Registration applies to the calling thread's apartment. Any failure is swallowed, so
             // calls simply fail fast instead of retrying.
-            try { IOleMessageFilter old; CoRegisterMessageFilter(new MessageFilter(), out old); } catch { }
+            try { CoRegisterMessageFilter(new MessageFilter(), out _); } catch { }
         }
         /// <summary>
         /// 0 accepts every incoming call.

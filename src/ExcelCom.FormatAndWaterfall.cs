@@ -49,14 +49,13 @@ public sealed partial class ExcelCom {
             ok = false,
             error = "Excel isn't running."
         };
-        dynamic? source = null, sheet = null, shape = null, chart = null;
+        dynamic? source = null, sheet = null, shape = null;
         try {
             source = excel.Selection;
             sheet = excel.ActiveSheet;
             // The unnamed numbers are passed as given; the chart's source comes from the current
             // selection, not from source.
             shape = sheet.Shapes.AddChart2(-1, 119);
-            chart = shape.Chart;
             // Positioning failures are swallowed so a built chart still reports success.
             try {
                 shape.Top = (double)source.Top;
@@ -74,7 +73,6 @@ public sealed partial class ExcelCom {
             };
         } finally {
             // Released in reverse order of acquisition, inner objects before the application.
-            Release(chart);
             Release(shape);
             Release(sheet);
             Release(source);

@@ -225,11 +225,11 @@ app.MapPost("/api/pending/send", (string? target) =>
             var sel = ExcelCom.InspectSelection();
             var t = sel.GetType();
             bool ok = (bool)(t.GetProperty("ok")?.GetValue(sel) ?? false);
-            if (!ok) return (object)sel; // bubble up the useful error (empty select, image-only, …)
+            if (!ok) return sel; // bubble up the useful error (empty select, image-only, …)
             string type = (string?)t.GetProperty("type")?.GetValue(sel) ?? "";
             string kind = type == "chart" ? "chart" : (type == "cell" ? "text" : "range");
             var cap = ExcelCom.Capture(kind);
-            if (!cap.Ok) return (object)new { ok = false, error = cap.Error };
+            if (!cap.Ok) return new { ok = false, error = cap.Error };
             Pending.Set(host, cap);
             return new { ok = true, name = cap.Name, kind = cap.Kind, target = host };
         }));
