@@ -28,7 +28,7 @@ builder.Logging.ClearProviders();
 // so serve a cert the user trusts.
 var httpsCert = CertLoader.GetOrCreate();
 builder.WebHost.ConfigureKestrel(o => o.ListenLocalhost(3000, lo => lo.UseHttps(httpsCert)));
-Log.Write("helper", "starting v1.0.0 enforce=" + AppConfig.EnforceLicense + " cert=" + httpsCert.Thumbprint[..8]);
+Log.Write("helper", "starting v" + AppConfig.Version + " enforce=" + AppConfig.EnforceLicense + " cert=" + httpsCert.Thumbprint[..8]);
 AppDomain.CurrentDomain.UnhandledException += (s, e) => Log.Write("crash", e.ExceptionObject?.ToString() ?? "unknown");
 
 var app = builder.Build();
@@ -101,7 +101,7 @@ app.MapGet("/api/license/issue", (string? email) => License.Enforced
     ? Results.Json(new { ok = false, error = "Not available." })
     : Results.Json(new { ok = true, key = License.IssueKey(email ?? "") }));
 
-app.MapGet("/api/version", () => Results.Json(new { ok = true, version = "1.0.0" }));
+app.MapGet("/api/version", () => Results.Json(new { ok = true, version = AppConfig.Version }));
 
 app.MapGet("/api/update/status", async () => Results.Json(await UpdateCheck.Status()));
 
